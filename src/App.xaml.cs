@@ -122,7 +122,7 @@ namespace KeyMouseMapper
                 // 门禁前先静默做一次重打包校验
                 try { Services.RepackGuard.EnsureEvaluated(interactive: false); } catch { }
 
-                var gate = new Views.ActivationWindow(showLaterButton: false);
+                var gate = new Views.ActivationWindow(false);
                 MainWindow = gate;
                 // Any result other than true, including closing the window, ends startup before
                 // MainWindow is built.

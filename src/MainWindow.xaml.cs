@@ -83,7 +83,7 @@ namespace KeyMouseMapper
                 AccountWindow.OpenIfLoggedOn(this);
                 return;
             }
-            var win = new ActivationWindow(showLaterButton: false) { Owner = this };
+            var win = new ActivationWindow(false) { Owner = this };
             win.ShowDialog();
             UpdateAccountChip();
         }
@@ -215,7 +215,7 @@ namespace KeyMouseMapper
             _gateDialogOpen = true;
             try
             {
-                var win = new ActivationWindow(showLaterButton: false) { Owner = this };
+                var win = new ActivationWindow(false) { Owner = this };
                 win.ShowDialog();
                 UpdateAccountChip();
             }

@@ -36,7 +36,7 @@ public static class WmAuthCode
 public static class WmComponentType
 {
     public const int TAP = 0, JOYSTICK = 1, VIEW = 2, FIRE = 3;
-    public const int AIM = 4, SKILL = 5, MACRO = 6, WHEEL = 7, MODESWITCH = 8;
+    public const int AIM = 4, SKILL = 5, MACRO = 6, WHEEL = 7, MODESWITCH = 8, SWITCHPATTERN = 9;
 }
 
 public static class WmTriggerMode

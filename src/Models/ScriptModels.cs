@@ -16,6 +16,7 @@ public enum ComponentType
     Macro       = 6,
     Wheel       = 7,
     ModeSwitch  = 8,
+    SwitchPattern = 9,
 }
 
 /// <summary>触发模式（WmComponent.triggerMode，SPEC §11.5）。</summary>

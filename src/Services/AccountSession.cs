@@ -130,7 +130,7 @@ namespace KeyMouseMapper.Services
                 {
                     // A CRC of 0 means "not available" and is sent as null. Otherwise it becomes 8
                     // lowercase hex digits, e.g. 0x1A2B → "00001a2b".
-                    uint crc = Interop.EngineApi.Wm_Seal_TextCrc();
+                    uint crc = Interop.EngineApiLease.Wm_Seal_TextCrc();
                     if (crc != 0) tc = crc.ToString("x8");
                 }
                 catch { }
@@ -213,7 +213,7 @@ namespace KeyMouseMapper.Services
             await RefreshAsync();
             if (Gate == CloudGate.Ok) return true;
 
-            var w = new ActivationWindow(forced: false);
+            var w = new ActivationWindow(false);
             try { if (owner != null) w.Owner = owner; } catch { }
             return w.ShowDialog() == true;
         }

@@ -474,11 +474,7 @@ namespace KeyMouseMapper.Services
             var lines = new List<string>();
             try
             {
-                // WPF 的 System.Windows.SystemParameters 给逻辑分辨率（单位=DIP，不随 DPI 缩放）
-                double w = System.Windows.SystemParameters.PrimaryScreenWidth;
-                double h = System.Windows.SystemParameters.PrimaryScreenHeight;
-                lines.Add($"主屏分辨率：{(int)Math.Round(w)} × {(int)Math.Round(h)}");
-                lines.Add($"虚拟屏尺寸：{(int)Math.Round(System.Windows.SystemParameters.VirtualScreenWidth)} × {(int)Math.Round(System.Windows.SystemParameters.VirtualScreenHeight)}");
+                AddPrimaryScreen(lines);
             }
             catch (Exception ex) { lines.Add("主屏分辨率：读取失败 —— " + ex.Message); }
 
@@ -501,6 +497,19 @@ namespace KeyMouseMapper.Services
                 }
             }
             return lines;
+        }
+
+        /// <summary>
+        /// Kept apart so that where WPF cannot load, the failure surfaces inside the caller's try
+        /// instead of failing DescribeDisplays as a whole.
+        /// </summary>
+        private static void AddPrimaryScreen(List<string> lines)
+        {
+            // WPF 的 System.Windows.SystemParameters 给逻辑分辨率（单位=DIP，不随 DPI 缩放）
+            double w = System.Windows.SystemParameters.PrimaryScreenWidth;
+            double h = System.Windows.SystemParameters.PrimaryScreenHeight;
+            lines.Add($"主屏分辨率：{(int)Math.Round(w)} × {(int)Math.Round(h)}");
+            lines.Add($"虚拟屏尺寸：{(int)Math.Round(System.Windows.SystemParameters.VirtualScreenWidth)} × {(int)Math.Round(System.Windows.SystemParameters.VirtualScreenHeight)}");
         }
 
         /// <summary>

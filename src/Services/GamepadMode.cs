@@ -10,7 +10,7 @@ namespace KeyMouseMapper.Services;
 /// </summary>
 public static class GamepadMode
 {
-    private const string RegPath = @"Software\可玩映射";
+    private const string RegPath = @"HKEY_CURRENT_USER\Software\可玩映射";
     private const string RegValue = "GamepadMode";
     private const string RegInvertLY = "GamepadInvertLY";
     private const string RegKeyMapSub = @"Software\可玩映射\GamepadKeyMap";

@@ -174,7 +174,7 @@ namespace KeyMouseMapper.Services
         {
             try
             {
-                uint crc = EngineApi.Wm_Seal_TextCrc();
+                uint crc = EngineApiLease.Wm_Seal_TextCrc();
                 return crc.ToString("x8");
             }
             catch { return "(读不到)"; }

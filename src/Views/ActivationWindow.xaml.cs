@@ -78,7 +78,7 @@ namespace KeyMouseMapper.Views
                 var (hasSnapshot, ok) = await AccountSession.RestoreAsync();
                 if (hasSnapshot)
                 {
-                    if (AccountSession.Gate == AccountSession.CloudGate.Authorized)
+                    if (AccountSession.Gate == AccountSession.CloudGate.Ok)
                     {
                         SetStatus($"欢迎回来，{AccountSession.Current!.Username}", Level.Ok);
                         RunLeaseClient.Start(tok!);
@@ -259,7 +259,7 @@ namespace KeyMouseMapper.Views
                 AccountSession.SignIn(data);
                 // A signed-in account without access keeps the window open, so the redeem link
                 // (which needs LoggedOn) can be used.
-                if (AccountSession.Gate != AccountSession.CloudGate.Authorized)
+                if (AccountSession.Gate != AccountSession.CloudGate.Ok)
                 {
                     SetStatus("登录成功，但账号无权限 —— 请点下方「已购卡密？点这里续时」核销卡密。", Level.Warn);
                     return;
@@ -304,7 +304,7 @@ namespace KeyMouseMapper.Views
                     : $"续时成功：+{res.AddedDays} 天，到期 {AccountSession.FormatTime(res.ExpiresAt)}", Level.Ok);
 
                 // The window closes only when the redeem actually grants access.
-                if (AccountSession.Gate == AccountSession.CloudGate.Authorized)
+                if (AccountSession.Gate == AccountSession.CloudGate.Ok)
                     Finish(true);
             }
             catch (Exception ex)

@@ -241,7 +241,7 @@ namespace KeyMouseMapper.Views
 
             MacroOp op = _sel.Op;
             // 各种动作语义用哪几行
-            bool hasPos = op == MacroOp.Tap || op == MacroOp.KeyTap || op == MacroOp.Swipe;
+            bool hasPos = op == MacroOp.Tap || op == MacroOp.Down || op == MacroOp.Swipe;
 
             RowPos.Visibility = hasPos ? Visibility.Visible : Visibility.Collapsed;
             RowPos2.Visibility = (op == MacroOp.Swipe || op == MacroOp.Wait) ? Visibility.Visible : Visibility.Collapsed;
@@ -372,7 +372,7 @@ namespace KeyMouseMapper.Views
                 switch (a.Op)
                 {
                     case MacroOp.Tap:
-                    case MacroOp.KeyTap:
+                    case MacroOp.Down:
                         points.Add(new PositionPickerWindow.Mark { Seq = k, X = a.X, Y = a.Y });
                         break;
                     case MacroOp.Swipe:
