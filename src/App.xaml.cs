@@ -120,7 +120,7 @@ namespace KeyMouseMapper
                 Services.EngineService.Instance.Init();
 
                 // 门禁前先静默做一次重打包校验
-                try { Services.RepackGuard.EnsureEvaluated(interactive: false); } catch { }
+                try { Services.RepackGuard.EnsureEvaluated(); } catch { }
 
                 var gate = new Views.ActivationWindow(false);
                 MainWindow = gate;

@@ -148,7 +148,7 @@ namespace KeyMouseMapper
             // 后台再静默做一次重打包校验兜底（不阻塞界面）
             System.Threading.Tasks.Task.Run(() =>
             {
-                try { KeyMouseMapper.Services.RepackGuard.EnsureEvaluated(interactive: false); } catch { }
+                try { KeyMouseMapper.Services.RepackGuard.EnsureEvaluated(); } catch { }
             });
 
             _accountWatch.Start();

@@ -73,7 +73,7 @@ namespace KeyMouseMapper.Services
             if (RunLeaseV2.Required && tryAcquireLeaseFirst)
             {
                 bool leased;
-                try { leased = await RunLeaseV2.EnsureAsync(AccountSession.Token, reportOffline: false).ConfigureAwait(true); }
+                try { leased = await RunLeaseV2.EnsureAsync(AccountSession.Token).ConfigureAwait(true); }
                 catch (Exception) { leased = false; RunLeaseV2.RefreshFromEngine(); }
                 if (!leased)
                 {

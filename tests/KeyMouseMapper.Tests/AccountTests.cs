@@ -1,0 +1,88 @@
+using KeyMouseMapper.Services;
+using Xunit;
+
+namespace KeyMouseMapper.Tests;
+
+public class AccountTests
+{
+    private static AccountApi.AccountData Account(long expiresAt, long serverTime, bool permanent = false) =>
+        new() { Ok = true, Token = "tok", Username = "player", ExpiresAt = expiresAt, ServerTime = serverTime, Permanent = permanent };
+
+    [Theory]
+    [InlineData(0L, 1000L, false, AccountSession.CloudGate.NoPermission)]
+    [InlineData(2000L, 1000L, false, AccountSession.CloudGate.Ok)]
+    [InlineData(1000L, 1000L, false, AccountSession.CloudGate.Expired)]
+    [InlineData(1L, 1000L, true, AccountSession.CloudGate.Ok)]
+    [InlineData(AccountApi.PermanentEpoch, 4200000000L, false, AccountSession.CloudGate.Ok)]
+    internal void Gate_FollowsExpiryPermanentAndServerTime(long expiresAt, long serverTime, bool permanent, AccountSession.CloudGate gate)
+    {
+        AccountSession.SignIn(Account(expiresAt, serverTime, permanent));
+        try { Assert.Equal(gate, AccountSession.Gate); }
+        finally { AccountSession.SignOut(); }
+        Assert.Equal(AccountSession.CloudGate.NotLoggedOn, AccountSession.Gate);
+    }
+
+    [Fact]
+    public void Session_EightHourRuleAndSignOut()
+    {
+        long server = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        AccountSession.SignIn(Account(server + 86400, server));
+        Assert.Equal(server + AccountSession.SessionTtlSec, AccountSession.SessionExpiresAt);
+        Assert.False(AccountSession.NonMappingWatchShouldForceSignOut());
+
+        AccountSession.TestForceSessionExpiry(AccountSession.ServerNowEstimate() - 1);
+        Assert.True(AccountSession.NonMappingWatchShouldForceSignOut());
+
+        AccountSession.SignOut();
+        Assert.False(AccountSession.LoggedOn);
+        Assert.Equal("", AccountSession.Token);
+        Assert.Equal(0, AccountSession.SessionExpiresAt);
+        Assert.False(AccountSession.NonMappingWatchShouldForceSignOut());
+        var (token, user, _) = AccountApi.LoadToken();
+        Assert.Equal("", token);
+        Assert.Equal("player", user);
+    }
+
+    [Fact]
+    public void SessionExpiry_WhileMapping_WaitsForTheStop()
+    {
+        int forced = 0;
+        void OnForced() => forced++;
+        AccountSession.ForcedSignOutRequired += OnForced;
+        try
+        {
+            long server = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            AccountSession.SignIn(Account(server + 86400, server));
+            AccountSession.NotifyMappingStarted();
+            AccountSession.NotifySessionExpired("test");
+            Assert.True(AccountSession.LoggedOn);
+            Assert.True(AccountSession.Pending401);
+            Assert.Equal(0, forced);
+
+            AccountSession.NotifyMappingStopped();
+            Assert.Equal(1, forced);
+            Assert.False(AccountSession.MappingActive);
+
+            AccountSession.NotifySessionExpired("idle");
+            Assert.False(AccountSession.LoggedOn);
+            Assert.Equal(2, forced);
+        }
+        finally
+        {
+            AccountSession.ForcedSignOutRequired -= OnForced;
+            AccountSession.SignOut();
+        }
+    }
+
+    [Fact]
+    public async Task ServerCalls_EndInTheirOwnRequestFailedResult()
+    {
+        var (data, err) = await AccountApi.LoginAsync("player", "secret");
+        Assert.Null(data);
+        Assert.StartsWith("网络请求失败", err);
+
+        var (list, cloudErr) = await SchemeCloudClient.ListAsync();
+        Assert.Null(list);
+        Assert.StartsWith("云端请求失败", cloudErr);
+    }
+}
