@@ -55,7 +55,7 @@ internal interface IBaseFilter
     [PreserveSig] int GetState(int dwMilliSecsTimeout, out int filtState);
     [PreserveSig] int SetSyncSource(nint pClock);
     [PreserveSig] int GetSyncSource(out nint pClock);
-    [PreserveSig] int EnumPins(out IEnumPins ppEnum);
+    [PreserveSig] int EnumPins(out IDsEnumPins ppEnum);
     [PreserveSig] int FindPin([MarshalAs(UnmanagedType.LPWStr)] string Id, out nint ppPin);
     [PreserveSig] int QueryFilterInfo(out nint pInfo); // FILTER_INFO 结构体
     [PreserveSig] int JoinFilterGraph(nint pGraph, [MarshalAs(UnmanagedType.LPWStr)] string pName);
