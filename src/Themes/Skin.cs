@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using MColor = System.Windows.Media.Color;
+using KeyMouseMapper.Services;
 
 namespace KeyMouseMapper.Themes;
 
