@@ -70,3 +70,199 @@ public class ShotRow : INotifyPropertyChanged
     /// </summary>
     public void SyncFromModel() { Raise(nameof(Dx)); Raise(nameof(Dy)); Raise(nameof(DxText)); Raise(nameof(DyText)); }
 }
+
+/// <summary>
+/// 动态压枪配置窗口：维护方案的压枪配置库（新建 / 删除 / 导出），编辑一条配置的射速、参考灵敏度、强度、
+/// 逐发弹道与力度时间轴，并画出累计轨迹。「★ 设为当前」写 DynRecoilActiveId，「保存并下发」交给调用方保存方案并下发引擎。
+/// </summary>
+public partial class DynRecoilEditorWindow : System.Windows.Window
+{
+    private readonly SchemeModel _scheme;
+    private readonly Func<bool> _saveAndPush;
+    private DynRecoilConfig? _cfg;
+    private bool _suppress;
+
+    public DynRecoilEditorWindow(SchemeModel scheme, Func<bool> saveAndPush)
+    {
+        InitializeComponent();
+        _scheme = scheme;
+        _saveAndPush = saveAndPush;
+        _scheme.NormalizeDynRecoil();
+        Chart.SelectionChanged += i => { if (i >= 0 && i < ShotList.Items.Count) ShotList.SelectedIndex = i; };
+        Loaded += (_, _) => { RefreshConfigs(_scheme.ActiveDynConfig ?? _scheme.DynRecoils.FirstOrDefault()); Chart.FitAll(); };
+        Title = "动态压枪配置 · " + scheme.Name;
+    }
+
+    private void RefreshConfigs(DynRecoilConfig? select)
+    {
+        _suppress = true;
+        var rows = _scheme.DynRecoils.Select(c => new DynConfigRow(c, c.Id == _scheme.DynRecoilActiveId)).ToList();
+        ConfigList.ItemsSource = rows;
+        ConfigList.SelectedItem = rows.FirstOrDefault(r => ReferenceEquals(r.Config, select));
+        _suppress = false;
+        Show(select != null && _scheme.DynRecoils.Contains(select) ? select : null);
+    }
+
+    private void Show(DynRecoilConfig? c)
+    {
+        _cfg = c;
+        EditPanel.IsEnabled = c != null;
+        _suppress = true;
+        TxtName.Text = c?.Name ?? "";
+        TxtRpm.Text = c?.Rpm.ToString() ?? "";
+        TxtRefSens.Text = c?.RefSensitivity.ToString("0.###") ?? "";
+        TxtIntensity.Text = c?.Intensity.ToString("0.###") ?? "";
+        KeyGrid.ItemsSource = c?.IntensityKeys;
+        _suppress = false;
+        RefreshShots();
+        SetStatus(c == null ? "左边选一条配置，或点「新建」。" : c.Summary);
+    }
+
+    private void RefreshShots()
+    {
+        var c = _cfg;
+        var rows = new List<ShotRow>();
+        var series = new List<DynSeriesPoint>();
+        if (c != null)
+        {
+            double interval = 60000.0 / Math.Max(1, c.Rpm);
+            float rx = 0, ry = 0;
+            for (int i = 0; i < c.Shots.Count; i++)
+            {
+                var shot = c.Shots[i] ??= new DynRecoilShot();
+                int t = (int)Math.Round((i + 1) * interval);
+                rows.Add(new ShotRow(i + 1, shot, RefreshChart) { TimeMs = t });
+                rx += shot.Dx;
+                ry += shot.Dy;
+                series.Add(new DynSeriesPoint { Rx = rx, Ry = ry, Intensity = IntensityAt(c, t) });
+            }
+        }
+        ShotList.ItemsSource = rows;
+        Chart.Rpm = c?.Rpm ?? 600;
+        Chart.Series = series;
+    }
+
+    private void RefreshChart()
+    {
+        int sel = ShotList.SelectedIndex;
+        RefreshShots();
+        ShotList.SelectedIndex = sel;
+        RefreshRow();
+    }
+
+    /// <summary>开火后 t 毫秒时的力度：时间轴按时间线性插值（两端取端点值），没有时间轴时用整体强度。</summary>
+    private static float IntensityAt(DynRecoilConfig c, int t)
+    {
+        var keys = c.IntensityKeys?.Where(k => k != null).OrderBy(k => k.TimeMs).ToList();
+        if (keys == null || keys.Count == 0) return c.Intensity;
+        if (t <= keys[0].TimeMs) return keys[0].Value;
+        for (int i = 1; i < keys.Count; i++)
+        {
+            if (t > keys[i].TimeMs) continue;
+            var a = keys[i - 1];
+            var b = keys[i];
+            float f = b.TimeMs == a.TimeMs ? 1f : (t - a.TimeMs) / (float)(b.TimeMs - a.TimeMs);
+            return a.Value + (b.Value - a.Value) * f;
+        }
+        return keys[^1].Value;
+    }
+
+    private void RefreshRow()
+    {
+        // 摘要随编辑变化：重建行（保持选中）。
+        RefreshConfigs(_cfg);
+    }
+
+    private void ConfigList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (_suppress) return;
+        Show((ConfigList.SelectedItem as DynConfigRow)?.Config);
+        Chart.FitAll();
+    }
+
+    private void Field_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_suppress || _cfg == null) return;
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var name = TxtName.Text.Trim();
+        if (name.Length > 0) _cfg.Name = name;
+        if (int.TryParse(TxtRpm.Text.Trim(), out int rpm) && rpm > 0) _cfg.Rpm = rpm;
+        if (float.TryParse(TxtRefSens.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float sens) && sens > 0) _cfg.RefSensitivity = sens;
+        if (float.TryParse(TxtIntensity.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float inten) && inten >= 0) _cfg.Intensity = inten;
+        RefreshRow();
+    }
+
+    private void KeyGrid_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
+        => Dispatcher.BeginInvoke(new Action(RefreshChart), System.Windows.Threading.DispatcherPriority.Background);
+
+    private void ShotList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        => Chart.SetSelected(ShotList.SelectedIndex, raise: false);
+
+    private void BtnAddShot_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_cfg == null) return;
+        _cfg.Shots.Add(new DynRecoilShot());
+        RefreshShots();
+        ShotList.SelectedIndex = _cfg.Shots.Count - 1;
+        Chart.FitAll();
+    }
+
+    private void BtnDelShot_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_cfg == null || ShotList.SelectedIndex < 0) return;
+        _cfg.Shots.RemoveAt(ShotList.SelectedIndex);
+        RefreshChart();
+    }
+
+    private void BtnNew_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var c = new DynRecoilConfig { Name = "压枪配置 " + (_scheme.DynRecoils.Count + 1) };
+        _scheme.DynRecoils.Add(c);
+        RefreshConfigs(c);
+        SetStatus("已新建「" + c.Name + "」：填射速、参考灵敏度、强度，一发一发填弹道；调好后点「★ 设为当前」，再点「保存并下发」。");
+    }
+
+    private void BtnDelete_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_cfg == null) return;
+        if (UiBox.Show(this, "删除压枪配置「" + _cfg.Name + "」？", "删除", System.Windows.MessageBoxButton.YesNo,
+                System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
+        _scheme.DynRecoils.Remove(_cfg);
+        // 指向它的启用项回退为「未启用」。
+        _scheme.NormalizeDynRecoil();
+        RefreshConfigs(_scheme.DynRecoils.FirstOrDefault());
+    }
+
+    private void BtnSetActive_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_cfg == null) return;
+        _scheme.DynRecoilActiveId = _cfg.Id;
+        RefreshConfigs(_cfg);
+        SetStatus("「" + _cfg.Name + "」已设为当前；还要点「保存并下发」才生效。");
+    }
+
+    private void BtnSavePush_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        Field_LostFocus(sender, e);
+        bool ok = _saveAndPush();
+        SetStatus(ok ? "已保存并下发：" + _scheme.DynStateDigest() : "保存失败（未登录或会话失效时无法落盘）");
+    }
+
+    private void BtnExport_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_cfg == null) return;
+        var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "压枪配置 (*.json)|*.json", FileName = _cfg.Name + ".json" };
+        if (dlg.ShowDialog(this) != true) return;
+        try
+        {
+            System.IO.File.WriteAllText(dlg.FileName, System.Text.Json.JsonSerializer.Serialize(_cfg,
+                new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            SetStatus("已导出到 " + dlg.FileName);
+        }
+        catch (Exception ex) { SetStatus("导出失败：" + ex.Message); }
+    }
+
+    private void BtnClose_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
+
+    private void SetStatus(string text) => TxtStatus.Text = text;
+}

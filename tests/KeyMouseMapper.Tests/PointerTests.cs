@@ -56,9 +56,9 @@ public sealed class PointerTests : IDisposable
 
             s.ScreenXYMap = (_, _) => null;
             ReceiveUntil(t => t.StartsWith("PTR ") && t.EndsWith(" 0"));
-            Assert.True(s.SentCount > 1);
         }
         finally { s.Stop(); }
+        Assert.True(s.SentCount > 1);
     }
 
     [Fact]
