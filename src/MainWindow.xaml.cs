@@ -332,6 +332,10 @@ namespace KeyMouseMapper
             // 持续记录前台窗口，供映射启动后恢复
             try { RunFocus.TrackForeground(); } catch { }
 
+            // 运行边沿驱动会话续期（SessionTouch）：开始时立即续一次并定时续，停止时最后续一次。
+            if (!wasRunning && isRunning) AccountSession.NotifyMappingStarted();
+            if (wasRunning && !isRunning) AccountSession.NotifyMappingStopped();
+
             // 运行→停止的边沿：补调一次 RunStop 做收尾。**绝不**在映射仍运行时调用
             if (wasRunning && !isRunning && engine.IsAvailable)
             {

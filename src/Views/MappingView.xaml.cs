@@ -200,7 +200,7 @@ public partial class MappingView : UserControl
     // ---------------- 保存 / 下发 ----------------
 
     /// <summary>规整 → 写方案库 → 下发引擎。</summary>
-    private bool SaveCurrent()
+    internal bool SaveCurrent()
     {
         if (_scheme == null) return false;
         string? fix = _scheme.NormalizeUniqueSingletons();

@@ -107,4 +107,32 @@ public class EngineServiceTests
         GamepadMode.SetAndSave(false);
         Assert.False(GamepadMode.GetEnabledFromEngine());
     }
+
+    [Fact]
+    public void Serial_ListOpenInfoAndUnknownPort()
+    {
+        var events = new List<int>();
+        void OnEvent(int evt, int a, int b) => events.Add(evt);
+        Engine.EngineEvent += OnEvent;
+        try
+        {
+            Assert.Equal(new[] { TestEnvironment.Port }, Engine.SerialList());
+            Assert.Equal(WmErrorCode.OK, Engine.SerialOpen(TestEnvironment.Port));
+            Assert.True(Engine.SerialGetInfo(out var info));
+            Assert.Equal(1, info.connected);
+            Assert.Equal(TestEnvironment.Port, info.port);
+            Assert.Contains(WmEvent.SERIAL_CONNECTED, events);
+
+            Engine.SerialClose();
+            Assert.True(Engine.SerialGetInfo(out info));
+            Assert.Equal(0, info.connected);
+            Assert.Contains(WmEvent.SERIAL_DISCONNECTED, events);
+
+            int rc = Engine.SerialOpen("COM99");
+            Assert.Equal(WmErrorCode.SERIAL_OPEN, rc);
+            Assert.Contains("串口打开失败", Engine.ErrorText(rc));
+            Assert.Contains(WmEvent.ERROR, events);
+        }
+        finally { Engine.EngineEvent -= OnEvent; }
+    }
 }
