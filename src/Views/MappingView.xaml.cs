@@ -37,6 +37,7 @@ public partial class MappingView : UserControl
     private SchemeModel? _scheme;
     private ComponentModel? _sel;
     private ComponentModel? _binding;
+    private bool _bindingSecond;
     private ComponentModel? _dragging;
     private Vector _dragOffset;
     private bool _suppress;
@@ -475,9 +476,10 @@ public partial class MappingView : UserControl
 
     // ---------------- 绑键（期间关闭输入法） ----------------
 
-    private void StartBinding(ComponentModel c)
+    private void StartBinding(ComponentModel c, bool second = false)
     {
         _binding = c;
+        _bindingSecond = second;
         ImeCaptureGuard.Suspend(Window.GetWindow(this));
         Keyboard.Focus(this);
         SetStatus($"请按下要绑定给「{c.Name}」的键盘键或鼠标键（Esc 取消）。");
@@ -488,7 +490,8 @@ public partial class MappingView : UserControl
         var c = _binding;
         CancelBinding();
         if (c == null) return;
-        c.KeyVk = vk;
+        if (_bindingSecond) c.KeyVk2 = vk;
+        else c.KeyVk = vk;
         Redraw();
         ShowProps();
         SetStatus($"「{c.Name}」已绑定 {KeyNameService.DisplayName(vk)}，改完点「保存」。");
@@ -536,7 +539,14 @@ public partial class MappingView : UserControl
         TxtKey.Text = KeyNameService.DisplayName(c.KeyVk);
         CmbTrigger.SelectedIndex = (int)c.TriggerMode;
         ChkEnabled.IsChecked = c.Enabled;
-        BtnEditMacro.Visibility = c.Type == ComponentType.Macro ? Visibility.Visible : Visibility.Collapsed;
+        MacroPanel.Visibility = c.Type == ComponentType.Macro ? Visibility.Visible : Visibility.Collapsed;
+        TxtLoops.Text = c.Param2.ToString();
+        // 第二键：摇杆是疾跑键，宏是终止键。
+        Key2Panel.Visibility = c.Type is ComponentType.Joystick or ComponentType.Macro ? Visibility.Visible : Visibility.Collapsed;
+        TxtKey2Label.Text = c.Type == ComponentType.Joystick ? "疾跑键" : "终止键";
+        TxtKey2.Text = KeyNameService.DisplayName(c.KeyVk2);
+        ModePanel.Visibility = c.Type == ComponentType.ModeSwitch ? Visibility.Visible : Visibility.Collapsed;
+        CmbMode.SelectedIndex = c.Mode is >= 0 and <= 2 ? c.Mode : 0;
         bool dyn = c.Type is ComponentType.Fire or ComponentType.SwitchPattern;
         DynPanel.Visibility = dyn ? Visibility.Visible : Visibility.Collapsed;
         if (dyn)
@@ -563,6 +573,25 @@ public partial class MappingView : UserControl
     private void BtnBind_Click(object sender, RoutedEventArgs e)
     {
         if (_sel != null) StartBinding(_sel);
+    }
+
+    private void BtnBind2_Click(object sender, RoutedEventArgs e)
+    {
+        if (_sel != null) StartBinding(_sel, second: true);
+    }
+
+    private void CmbMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_suppress || _sel == null || CmbMode.SelectedIndex < 0) return;
+        _sel.Mode = CmbMode.SelectedIndex;
+        Redraw();
+    }
+
+    private void TxtLoops_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (_sel == null) return;
+        if (int.TryParse(TxtLoops.Text.Trim(), out int loops)) _sel.Param2 = loops;
+        TxtLoops.Text = _sel.Param2.ToString();
     }
 
     private void CmbTrigger_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -635,6 +664,12 @@ public partial class MappingView : UserControl
         bool saved = PositionPickerWindow.EditMacro(Window.GetWindow(this), c, _scheme);
         SyncBackgroundFromScheme();
         if (saved) CommitMacroEdit(c);
+    }
+
+    private void BtnEditMacroSteps_Click(object sender, RoutedEventArgs e)
+    {
+        var c = _sel;
+        if (c != null && MacroEditorWindow.Edit(Window.GetWindow(this), c, _scheme)) CommitMacroEdit(c);
     }
 
     // ---------------- 采集参数 ----------------

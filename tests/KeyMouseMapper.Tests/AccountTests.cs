@@ -84,5 +84,17 @@ public class AccountTests
         var (list, cloudErr) = await SchemeCloudClient.ListAsync();
         Assert.Null(list);
         Assert.StartsWith("云端请求失败", cloudErr);
+
+        var (release, releaseErr, status) = await RunLeaseApi.ReleaseAsync("tok", "dev");
+        Assert.Null(release);
+        Assert.Equal(0, status);
+        Assert.False(string.IsNullOrEmpty(releaseErr));
+
+        var signedOut = await CloudBackupClient.UploadAsync("scheme", "s1", "payload", "");
+        Assert.Equal(401, signedOut.StatusCode);
+        var backup = await CloudBackupClient.ListAsync("tok");
+        Assert.False(backup.Ok);
+        Assert.Equal(0, backup.StatusCode);
+        Assert.StartsWith("云端备份请求失败", backup.Error);
     }
 }

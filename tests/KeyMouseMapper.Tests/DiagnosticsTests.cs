@@ -36,4 +36,29 @@ public class DiagnosticsTests
         using var reader = new StreamReader(entry.Open());
         return reader.ReadToEnd();
     }
+
+    [Fact]
+    public async Task SelfTest_ReportsMissingToolAndParsesItsOutput()
+    {
+        var missing = await DiagnosticsService.RunSelfTestAsync();
+        Assert.False(missing.Started);
+        Assert.StartsWith("未能运行：没找到 wm_selftest.exe", missing.SummaryText);
+        if (OperatingSystem.IsWindows()) return;
+
+        string exe = Path.Combine(DiagnosticsService.AppBaseDir, "wm_selftest.exe");
+        File.WriteAllText(exe, "#!/bin/sh\necho '[PASS] 串口'\necho '  [FAIL] 按下热键后引擎自行停止  无人值守'\n" +
+            "echo '  [FAIL] 触点回显  超时'\necho '=== 结果：1 通过 / 2 失败 ==='\nexit 1\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var r = await DiagnosticsService.RunSelfTestAsync(10_000);
+            Assert.True(r.Started, r.Error);
+            Assert.True(r.SummaryParsed);
+            Assert.Equal((1, 2), (r.Passed, r.Failed));
+            Assert.Equal(1, r.KnownFailures);
+            Assert.Equal("触点回显", Assert.Single(r.Failures, f => !f.KnownEnvIssue).Name);
+            Assert.Contains("结果：1 通过", DiagnosticsService.LastSelfTestOutput);
+        }
+        finally { File.Delete(exe); }
+    }
 }
