@@ -131,7 +131,7 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
             {
                 var shot = c.Shots[i] ??= new DynRecoilShot();
                 int t = (int)Math.Round((i + 1) * interval);
-                rows.Add(new ShotRow(i + 1, shot, RefreshChart) { TimeMs = t });
+                rows.Add(new ShotRow(i + 1, shot, Changed) { TimeMs = t });
                 rx += shot.Dx;
                 ry += shot.Dy;
                 series.Add(new DynSeriesPoint { Rx = rx, Ry = ry, Intensity = IntensityAt(c, t) });
@@ -142,13 +142,13 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         Chart.Series = series;
     }
 
-    private void RefreshChart()
+    /// <summary>编辑之后（在绑定写回完成后）重建列表、摘要与图，保持选中的那一发。</summary>
+    private void Changed() => Dispatcher.BeginInvoke(new Action(() =>
     {
         int sel = ShotList.SelectedIndex;
-        RefreshShots();
+        RefreshConfigs(_cfg);
         ShotList.SelectedIndex = sel;
-        RefreshRow();
-    }
+    }), System.Windows.Threading.DispatcherPriority.Background);
 
     /// <summary>开火后 t 毫秒时的力度：时间轴按时间线性插值（两端取端点值），没有时间轴时用整体强度。</summary>
     private static float IntensityAt(DynRecoilConfig c, int t)
@@ -167,12 +167,6 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         return keys[^1].Value;
     }
 
-    private void RefreshRow()
-    {
-        // 摘要随编辑变化：重建行（保持选中）。
-        RefreshConfigs(_cfg);
-    }
-
     private void ConfigList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (_suppress) return;
@@ -189,11 +183,10 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         if (int.TryParse(TxtRpm.Text.Trim(), out int rpm) && rpm > 0) _cfg.Rpm = rpm;
         if (float.TryParse(TxtRefSens.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float sens) && sens > 0) _cfg.RefSensitivity = sens;
         if (float.TryParse(TxtIntensity.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float inten) && inten >= 0) _cfg.Intensity = inten;
-        RefreshRow();
+        Changed();
     }
 
-    private void KeyGrid_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e)
-        => Dispatcher.BeginInvoke(new Action(RefreshChart), System.Windows.Threading.DispatcherPriority.Background);
+    private void KeyGrid_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e) => Changed();
 
     private void ShotList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         => Chart.SetSelected(ShotList.SelectedIndex, raise: false);
@@ -211,7 +204,7 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
     {
         if (_cfg == null || ShotList.SelectedIndex < 0) return;
         _cfg.Shots.RemoveAt(ShotList.SelectedIndex);
-        RefreshChart();
+        Changed();
     }
 
     private void BtnNew_Click(object sender, System.Windows.RoutedEventArgs e)

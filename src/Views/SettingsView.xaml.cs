@@ -25,6 +25,7 @@ public partial class SettingsView : UserControl
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) ShowRotation(); };
         EngineService.Instance.EngineEvent += (evt, _, _) =>
         {
             if (evt is WmEvent.SERIAL_CONNECTED or WmEvent.SERIAL_DISCONNECTED or WmEvent.DEVICE_INFO or WmEvent.SERIAL_RECONNECTED)
@@ -45,9 +46,8 @@ public partial class SettingsView : UserControl
         var map = GamepadMode.ReadKeyMapSaved();
         KeyMapList.ItemsSource = GamepadMode.ButtonNames
             .Select((n, i) => new KeyMapRow { Name = n, Vk = map[i].ToString() }).ToList();
-        int rot = MappingView.Instance?.CurrentScheme?.Rotation ?? 0;
-        CmbRotation.SelectedIndex = rot == 90 ? 1 : rot == 270 ? 2 : 0;
         _suppress = false;
+        ShowRotation();
         if (CmbPorts.Items.Count == 0) RefreshPorts();
         UpdateConnState();
         UpdateV2();
@@ -96,6 +96,14 @@ public partial class SettingsView : UserControl
     }
 
     // ---------------- 坐标方向 ----------------
+
+    private void ShowRotation()
+    {
+        _suppress = true;
+        int rot = MappingView.Instance?.CurrentScheme?.Rotation ?? 0;
+        CmbRotation.SelectedIndex = rot == 90 ? 1 : rot == 270 ? 2 : 0;
+        _suppress = false;
+    }
 
     private void CmbRotation_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
