@@ -81,6 +81,10 @@ public class AccountTests
         Assert.Null(data);
         Assert.StartsWith("网络请求失败", err);
 
+        var (notice, noticeErr) = await AccountApi.NoticeAsync();
+        Assert.Null(notice);
+        Assert.StartsWith("网络请求失败", noticeErr);
+
         var (list, cloudErr) = await SchemeCloudClient.ListAsync();
         Assert.Null(list);
         Assert.StartsWith("云端请求失败", cloudErr);

@@ -122,6 +122,9 @@ public class EngineServiceTests
             Assert.Equal(1, info.connected);
             Assert.Equal(TestEnvironment.Port, info.port);
             Assert.Contains(WmEvent.SERIAL_CONNECTED, events);
+            Assert.True(Engine.GetStats(out var stats));
+            Assert.Equal(1, stats.serialConnected);
+            Assert.Equal(0, stats.running);
 
             Engine.SerialClose();
             Assert.True(Engine.SerialGetInfo(out info));
@@ -134,5 +137,31 @@ public class EngineServiceTests
             Assert.Contains(WmEvent.ERROR, events);
         }
         finally { Engine.EngineEvent -= OnEvent; }
+    }
+
+    [Fact]
+    public void EngineBlob_DecodesNothingAndCleansItsTempImages()
+    {
+        string blob = Path.Combine(TestEnvironment.Root, "wm_engine.blob");
+        File.WriteAllBytes(blob, new byte[] { 1, 2, 3 });
+        Assert.False(EngineBlob.TryDecrypt(blob, out var plain, out var err));
+        Assert.Empty(plain);
+        Assert.Equal(err, EngineBlob.LastError);
+        Assert.Contains("明文 wm_engine.dll", err);
+
+        string temp = EngineBlob.WriteTempDll(new byte[] { 7 });
+        Assert.False(temp.StartsWith(AppContext.BaseDirectory));
+        EngineBlob.TryDeleteLoaded(temp);
+        Assert.False(File.Exists(temp));
+
+        // A copy left by a process that no longer exists is removed; this process's own copies stay until exit.
+        string stale = Path.Combine(Path.GetDirectoryName(temp)!, "wm_engine_999999999_x.dll");
+        File.WriteAllBytes(stale, new byte[] { 7 });
+        string mine = EngineBlob.WriteTempDll(new byte[] { 8 });
+        EngineBlob.CleanStale();
+        Assert.False(File.Exists(stale));
+        Assert.True(File.Exists(mine));
+        EngineBlob.CleanupAll();
+        Assert.False(File.Exists(mine));
     }
 }
