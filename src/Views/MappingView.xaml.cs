@@ -168,7 +168,6 @@ public partial class MappingView : UserControl
     {
         if (_scheme == null || comp == null) return;
         SaveCurrent();
-        ShowProps();
     }
 
     public void SyncBackgroundFromScheme()
