@@ -149,6 +149,7 @@ public sealed class SkinService
                 var img = new BitmapImage();
                 img.BeginInit();
                 img.CacheOption = BitmapCacheOption.OnLoad;
+                img.CreateOptions = BitmapCreateOptions.IgnoreImageCache; // 换图后同一路径是新图片
                 img.UriSource = new Uri(_data.Background);
                 img.EndInit();
                 img.Freeze();

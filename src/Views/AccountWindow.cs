@@ -122,8 +122,8 @@ public partial class AccountWindow : Window
         TxtBirth.Text    = string.IsNullOrWhiteSpace(acct.Birth)    ? "（未设置）" : acct.Birth;
 
         TxtExpiry.Text = AccountSession.ExpiryText;
-        TxtExpiry.Foreground = (System.Windows.Media.Brush)FindResource(
-            AccountSession.IsPermanent ? "BrushSuccess" : "BrushTextMain");
+        // 窗口是默认浅色底：非永久时用窗口自己的（深色）文字色。
+        TxtExpiry.Foreground = AccountSession.IsPermanent ? (System.Windows.Media.Brush)FindResource("BrushSuccess") : Foreground;
 
         UpdateSealRow();
 

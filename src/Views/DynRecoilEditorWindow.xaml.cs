@@ -1,5 +1,12 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Microsoft.Win32;
 using KeyMouseMapper.Models;
 
 namespace KeyMouseMapper.Views;
@@ -75,14 +82,14 @@ public class ShotRow : INotifyPropertyChanged
 /// 动态压枪配置窗口：维护方案的压枪配置库（新建 / 删除 / 导出），编辑一条配置的射速、参考灵敏度、强度、
 /// 逐发弹道与力度时间轴，并画出累计轨迹。「★ 设为当前」写 DynRecoilActiveId，「保存并下发」交给调用方保存方案并下发引擎。
 /// </summary>
-public partial class DynRecoilEditorWindow : System.Windows.Window
+public partial class DynRecoilEditorWindow : Window
 {
     private readonly SchemeModel _scheme;
-    private readonly Func<bool> _saveAndPush;
+    private readonly Func<(bool Saved, bool Pushed)> _saveAndPush;
     private DynRecoilConfig? _cfg;
     private bool _suppress;
 
-    public DynRecoilEditorWindow(SchemeModel scheme, Func<bool> saveAndPush)
+    public DynRecoilEditorWindow(SchemeModel scheme, Func<(bool Saved, bool Pushed)> saveAndPush)
     {
         InitializeComponent();
         _scheme = scheme;
@@ -148,7 +155,7 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         int sel = ShotList.SelectedIndex;
         RefreshConfigs(_cfg);
         ShotList.SelectedIndex = sel;
-    }), System.Windows.Threading.DispatcherPriority.Background);
+    }), DispatcherPriority.Background);
 
     /// <summary>开火后 t 毫秒时的力度：时间轴按时间线性插值（两端取端点值），没有时间轴时用整体强度。</summary>
     private static float IntensityAt(DynRecoilConfig c, int t)
@@ -167,31 +174,31 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         return keys[^1].Value;
     }
 
-    private void ConfigList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ConfigList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_suppress) return;
         Show((ConfigList.SelectedItem as DynConfigRow)?.Config);
         Chart.FitAll();
     }
 
-    private void Field_LostFocus(object sender, System.Windows.RoutedEventArgs e)
+    private void Field_LostFocus(object sender, RoutedEventArgs e)
     {
         if (_suppress || _cfg == null) return;
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         var name = TxtName.Text.Trim();
         if (name.Length > 0) _cfg.Name = name;
         if (int.TryParse(TxtRpm.Text.Trim(), out int rpm) && rpm > 0) _cfg.Rpm = rpm;
-        if (float.TryParse(TxtRefSens.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float sens) && sens > 0) _cfg.RefSensitivity = sens;
-        if (float.TryParse(TxtIntensity.Text.Trim(), System.Globalization.NumberStyles.Float, inv, out float inten) && inten >= 0) _cfg.Intensity = inten;
+        if (float.TryParse(TxtRefSens.Text.Trim(), NumberStyles.Float, inv, out float sens) && sens > 0) _cfg.RefSensitivity = sens;
+        if (float.TryParse(TxtIntensity.Text.Trim(), NumberStyles.Float, inv, out float inten) && inten >= 0) _cfg.Intensity = inten;
         Changed();
     }
 
-    private void KeyGrid_CellEditEnding(object sender, System.Windows.Controls.DataGridCellEditEndingEventArgs e) => Changed();
+    private void KeyGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e) => Changed();
 
-    private void ShotList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ShotList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         => Chart.SetSelected(ShotList.SelectedIndex, raise: false);
 
-    private void BtnAddShot_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnAddShot_Click(object sender, RoutedEventArgs e)
     {
         if (_cfg == null) return;
         _cfg.Shots.Add(new DynRecoilShot());
@@ -200,14 +207,14 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         Chart.FitAll();
     }
 
-    private void BtnDelShot_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnDelShot_Click(object sender, RoutedEventArgs e)
     {
         if (_cfg == null || ShotList.SelectedIndex < 0) return;
         _cfg.Shots.RemoveAt(ShotList.SelectedIndex);
         Changed();
     }
 
-    private void BtnNew_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnNew_Click(object sender, RoutedEventArgs e)
     {
         var c = new DynRecoilConfig { Name = "压枪配置 " + (_scheme.DynRecoils.Count + 1) };
         _scheme.DynRecoils.Add(c);
@@ -215,18 +222,18 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         SetStatus("已新建「" + c.Name + "」：填射速、参考灵敏度、强度，一发一发填弹道；调好后点「★ 设为当前」，再点「保存并下发」。");
     }
 
-    private void BtnDelete_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnDelete_Click(object sender, RoutedEventArgs e)
     {
         if (_cfg == null) return;
-        if (UiBox.Show(this, "删除压枪配置「" + _cfg.Name + "」？", "删除", System.Windows.MessageBoxButton.YesNo,
-                System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
+        if (UiBox.Show(this, "删除压枪配置「" + _cfg.Name + "」？", "删除", MessageBoxButton.YesNo,
+                MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         _scheme.DynRecoils.Remove(_cfg);
         // 指向它的启用项回退为「未启用」。
         _scheme.NormalizeDynRecoil();
         RefreshConfigs(_scheme.DynRecoils.FirstOrDefault());
     }
 
-    private void BtnSetActive_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnSetActive_Click(object sender, RoutedEventArgs e)
     {
         if (_cfg == null) return;
         _scheme.DynRecoilActiveId = _cfg.Id;
@@ -234,28 +241,31 @@ public partial class DynRecoilEditorWindow : System.Windows.Window
         SetStatus("「" + _cfg.Name + "」已设为当前；还要点「保存并下发」才生效。");
     }
 
-    private void BtnSavePush_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnSavePush_Click(object sender, RoutedEventArgs e)
     {
         Field_LostFocus(sender, e);
-        bool ok = _saveAndPush();
-        SetStatus(ok ? "已保存并下发：" + _scheme.DynStateDigest() : "保存失败（未登录或会话失效时无法落盘）");
+        var (saved, pushed) = _saveAndPush();
+        string result = !saved ? "保存失败（未登录或会话失效时无法落盘）"
+            : (pushed ? "已保存并下发：" : "已保存，但下发引擎失败（引擎未加载或拒收）：") + _scheme.DynStateDigest();
+        // 排在编辑后的刷新之后，结果行不被配置摘要盖掉。
+        Dispatcher.BeginInvoke(() => SetStatus(result), DispatcherPriority.Background);
     }
 
-    private void BtnExport_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void BtnExport_Click(object sender, RoutedEventArgs e)
     {
         if (_cfg == null) return;
-        var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "压枪配置 (*.json)|*.json", FileName = _cfg.Name + ".json" };
+        var dlg = new SaveFileDialog { Filter = "压枪配置 (*.json)|*.json", FileName = _cfg.Name + ".json" };
         if (dlg.ShowDialog(this) != true) return;
         try
         {
-            System.IO.File.WriteAllText(dlg.FileName, System.Text.Json.JsonSerializer.Serialize(_cfg,
-                new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(dlg.FileName, JsonSerializer.Serialize(_cfg,
+                new JsonSerializerOptions { WriteIndented = true }));
             SetStatus("已导出到 " + dlg.FileName);
         }
         catch (Exception ex) { SetStatus("导出失败：" + ex.Message); }
     }
 
-    private void BtnClose_Click(object sender, System.Windows.RoutedEventArgs e) => Close();
+    private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
 
     private void SetStatus(string text) => TxtStatus.Text = text;
 }

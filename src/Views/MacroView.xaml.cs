@@ -40,6 +40,8 @@ namespace KeyMouseMapper.Views
             }
             MacroList.ItemsSource = rows;
             TxtEmpty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            // 空列表收起，否则它的不透明底色盖住下面的提示。
+            MacroList.Visibility = rows.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             TxtMacroStatus.Text = scheme == null
                 ? "映射编辑页尚未就绪"
                 : rows.Count == 0

@@ -31,8 +31,8 @@ public partial class MappingView : UserControl
 
     public static MappingView? Instance { get; private set; }
 
-    /// <summary>正在编辑的方案（实时对象）。</summary>
-    public SchemeModel? CurrentScheme => _scheme;
+    /// <summary>正在编辑的方案（实时对象）；方案市场刚「应用」的方案在读取时即接手。</summary>
+    public SchemeModel? CurrentScheme { get { AdoptMarketScheme(); return _scheme; } }
 
     private SchemeModel? _scheme;
     private ComponentModel? _sel;
@@ -43,6 +43,7 @@ public partial class MappingView : UserControl
     private bool _suppress;
     private double _zoom = 1;
     private double _centerX = 0.5, _centerY = 0.5;
+    private bool _centerRestored;
 
     public MappingView()
     {
@@ -76,17 +77,16 @@ public partial class MappingView : UserControl
                         : names.Contains("默认方案") ? "默认方案" : names.FirstOrDefault() ?? "";
             var adopted = EngineService.CurrentScheme;
             var m = adopted ?? (pick.Length > 0 ? SchemeStore.Load(pick) : null) ?? NewDefaultScheme("默认方案", 2400, 1080);
-            Use(m, push: !ReferenceEquals(m, adopted));
+            Use(m, push: !ReferenceEquals(m, adopted) || m.CaptureParamEnabled);
         }
-        Dispatcher.BeginInvoke(RestoreCenter, System.Windows.Threading.DispatcherPriority.Loaded);
         UpdateStartText();
     }
 
-    /// <summary>方案市场「应用」后，切到本页时接手那份方案（它已下发过引擎）。</summary>
+    /// <summary>方案市场「应用」后接手那份方案（它已原样下发过引擎；启用采集参数时改下发换算后的副本）。</summary>
     private void AdoptMarketScheme()
     {
         var m = EngineService.CurrentScheme;
-        if (m != null && !ReferenceEquals(m, _scheme)) Use(m, push: false);
+        if (m != null && !ReferenceEquals(m, _scheme)) Use(m, push: m.CaptureParamEnabled);
     }
 
     private void Use(SchemeModel m, bool push)
@@ -146,6 +146,15 @@ public partial class MappingView : UserControl
         _suppress = false;
     }
 
+    /// <summary>方案市场把一个方案改了名：正在编辑的是它就跟着改名，免得下次保存把旧文件写回来。</summary>
+    internal void FollowRename(string oldName, string newName)
+    {
+        if (CurrentScheme is not { } s || EngineService.CurrentSchemeName != oldName) return;
+        s.Name = newName;
+        EngineService.CurrentSchemeName = newName;
+        RefreshSchemeList();
+    }
+
     // ---------------- 对外（宏页） ----------------
 
     /// <summary>在当前方案末尾加一个宏组件；没有方案时返回 null。</summary>
@@ -200,14 +209,17 @@ public partial class MappingView : UserControl
     // ---------------- 保存 / 下发 ----------------
 
     /// <summary>规整 → 写方案库 → 下发引擎。</summary>
-    internal bool SaveCurrent()
+    internal bool SaveCurrent() => SaveCurrent(out _);
+
+    private bool SaveCurrent(out bool pushed)
     {
+        pushed = false;
         if (_scheme == null) return false;
         string? fix = _scheme.NormalizeUniqueSingletons();
         _scheme.NormalizeDynRecoil();
         _scheme.NormalizeIndexes();
         bool ok = SchemeStore.Save(_scheme);
-        bool pushed = Push();
+        pushed = Push();
         RefreshSchemeList();
         Redraw();
         ShowProps();
@@ -335,7 +347,6 @@ public partial class MappingView : UserControl
         }
         else
         {
-            Push();
             var res = await RunGateNative.RequestStartAsync(true);
             if (res.Kind == RunGateNative.Outcome.Started)
             {
@@ -463,6 +474,8 @@ public partial class MappingView : UserControl
     private void CanvasScroll_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
         if (CanvasScroll.ExtentWidth <= 0 || CanvasScroll.ExtentHeight <= 0) return;
+        // 页面第一次排版时先恢复保存的中心，而不是让初始滚动位置覆盖它。
+        if (!_centerRestored) { _centerRestored = true; RestoreCenter(); return; }
         _centerX = (CanvasScroll.HorizontalOffset + CanvasScroll.ViewportWidth / 2) / CanvasScroll.ExtentWidth;
         _centerY = (CanvasScroll.VerticalOffset + CanvasScroll.ViewportHeight / 2) / CanvasScroll.ExtentHeight;
     }
@@ -652,7 +665,7 @@ public partial class MappingView : UserControl
     private void BtnDynRecoilConfig_Click(object sender, RoutedEventArgs e)
     {
         if (_scheme == null) return;
-        new DynRecoilEditorWindow(_scheme, SaveCurrent) { Owner = Window.GetWindow(this) }.ShowDialog();
+        new DynRecoilEditorWindow(_scheme, () => (SaveCurrent(out bool pushed), pushed)) { Owner = Window.GetWindow(this) }.ShowDialog();
         ShowProps();
     }
 
@@ -675,15 +688,12 @@ public partial class MappingView : UserControl
 
     private void ChkCaptureParam_Click(object sender, RoutedEventArgs e)
     {
-        if (_scheme == null) return;
-        _scheme.CaptureParamEnabled = ChkCaptureParam.IsChecked == true;
         // 取消勾选立即恢复 1:1；勾选后填好分辨率点「应用」才生效。
-        if (!_scheme.CaptureParamEnabled)
-        {
-            SyncCaptureBridge();
-            Push();
-            SetStatus("已关闭采集参数输出：输出坐标恢复 1:1。");
-        }
+        if (_scheme == null || ChkCaptureParam.IsChecked == true) return;
+        _scheme.CaptureParamEnabled = false;
+        SyncCaptureBridge();
+        Push();
+        SetStatus("已关闭采集参数输出：输出坐标恢复 1:1。");
     }
 
     private void BtnApplyCapture_Click(object sender, RoutedEventArgs e)

@@ -322,9 +322,12 @@ namespace KeyMouseMapper.Views
             TxtMonitor.Text = string.IsNullOrEmpty(_sender.LastMonitorDesc)
                 ? "目标显示器 —"
                 : "目标显示器 " + _sender.LastMonitorDesc;
-            // This shows a stopped sender within one tick, even when the stop did not come through
-            // the toggle button.
-            if (!_sender.IsRunning) TxtPill.Text = "已停止";
+            // This shows the sender's real state within one tick, whoever started or stopped it
+            // (the toggle button, or mapping through PointerAutoConnectService).
+            bool running = _sender.IsRunning;
+            TxtPill.Text = running ? "发送中" : "已停止";
+            BtnToggle.Content = running ? "停止发送" : "开始发送";
+            PillState.Background = (System.Windows.Media.Brush)FindResource(running ? "BrushPrimary" : "BrushPrimaryDim");
             SyncVisibility();
         }
 

@@ -202,13 +202,19 @@ public partial class SchemeMarketView : UserControl
         try
         {
             _current.Name = newName;
-            SchemeStore.Save(_current);
             // Save under the new name before deleting the old file, so a failed save still leaves
-            // the old file on disk.
+            // the old file on disk and the scheme under its old name.
+            if (!SchemeStore.Save(_current))
+            {
+                _current.Name = old;
+                SetStatus($"重命名失败：{ArchiveCrypto.LastError ?? "方案无法保存"}；方案仍叫「{old}」。");
+                return;
+            }
             SchemeStore.Delete(old);
         }
         catch (Exception ex) { SetStatus("重命名失败：" + ex.Message); return; }
 
+        MappingView.Instance?.FollowRename(old, newName);
         RefreshList();
         SetStatus($"已重命名为「{newName}」。");
     }

@@ -20,6 +20,8 @@ public partial class SettingsView : UserControl
     }
 
     private bool _suppress;
+    /// <summary>上次刷新串口时没有可连的原因（找到串口时为空），未连接时跟在「未连接」后面。</summary>
+    private string _noPortReason = "";
 
     public SettingsView()
     {
@@ -64,10 +66,10 @@ public partial class SettingsView : UserControl
             p + (SerialPortHints.Describe(p) is { } d ? "　" + d : "") + (SerialPortHints.LooksLikeBoard(p) ? "　（像盒子）" : ""))).ToList();
         var best = SerialPortHints.BestBoardPort(ports) ?? ports.FirstOrDefault();
         CmbPorts.SelectedItem = ((List<PortItem>)CmbPorts.ItemsSource).FirstOrDefault(i => i.Port == best);
-        if (ports.Length == 0)
-            TxtConnState.Text = EngineService.Instance.IsAvailable
-                ? "未连接：没有找到串口（换一根能传数据的线，确认盒子上电后重新刷新）"
-                : "未连接：" + EngineService.Instance.LoadError;
+        _noPortReason = ports.Length > 0 ? ""
+            : EngineService.Instance.IsAvailable ? "没有找到串口（换一根能传数据的线，确认盒子上电后重新刷新）"
+            : EngineService.Instance.LoadError;
+        UpdateConnState();
     }
 
     private void BtnConnect_Click(object sender, RoutedEventArgs e)
@@ -92,7 +94,7 @@ public partial class SettingsView : UserControl
         BtnConnect.Content = connected ? "断开" : "连接";
         TxtConnState.Text = connected
             ? $"已连接 {info.port} · 固件 {info.fwName} · 协议 {info.protoMajor}.{info.protoMinor}" + (info.online != 0 ? "" : " · 设备未响应")
-            : "未连接";
+            : "未连接" + (_noPortReason.Length > 0 ? "：" + _noPortReason : "");
     }
 
     // ---------------- 坐标方向 ----------------

@@ -35,7 +35,6 @@
 #define EVT_SERIAL_DISCONNECTED 4
 #define EVT_DEVICE_INFO 5
 #define EVT_ERROR 8
-#define EVT_SCHEME_CHANGED 9
 
 #define OP_LEASE_BEGIN 1545480823u
 #define OP_LEASE_FEED 2637476102u
@@ -269,7 +268,6 @@ int Wm_Scheme_Set(const WmScheme *s) {
     g_scheme.capacity = s->count;
     g_hasScheme = 1;
     logf_(0, "scheme set: %d components, %dHz", s->count, s->sendHz);
-    emit(EVT_SCHEME_CHANGED, s->count, 0);
     return OK;
 }
 
