@@ -124,7 +124,8 @@ namespace KeyMouseMapper.Services
         /// </summary>
         public static byte[] Unprotect(byte[] blob)
         {
-            if (blob == null || blob.Length <= 32) return null;
+            // 32 bytes is the smallest "AR2" blob (one plain byte).
+            if (blob == null || blob.Length < 32) return null;
             LastError = null;
 
             if (blob[0] == (byte)'A' && blob[1] == (byte)'R' && blob[2] == (byte)'2')

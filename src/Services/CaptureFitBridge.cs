@@ -91,7 +91,7 @@ namespace KeyMouseMapper.Services
         /// <summary>
         /// v20.4 屏幕绝对 (x,y) → 归一化。
         /// 规则：
-        ///  - 屏幕尺寸无效 → 返回 null，日志标 reason=screenMissing
+        ///  - 屏幕尺寸未设置或无效 → 返回 null，日志标 reason=screenMissing
         ///  - 帧坐标 fx = screenX/ScreenW*frameW，fy 同理；screenY=NaN 时 fy 取帧高一半。
         ///  - captureParam 模式 → 帧坐标先限制到取景框范围内。
         ///  - 最后除以帧宽/帧高并 clamp 到 [0,1]。
@@ -116,7 +116,7 @@ namespace KeyMouseMapper.Services
                 vpOffsetY = _vpOffsetY;
                 tabletW = _tabletW; tabletH = _tabletH;
             }
-            if (scrW <= 0 || scrH <= 0)
+            if (!sSet || scrW <= 0 || scrH <= 0)
             {
                 LogMap(screenX, screenY, null, "screenMissing", "screen");
                 return null;
@@ -163,7 +163,7 @@ namespace KeyMouseMapper.Services
 
         /// <summary>
         /// v20.4 屏幕绝对采样 → 平板画布归一化 [0,1]。
-        /// 规则：屏幕尺寸无效时返回 null。
+        /// 规则：屏幕尺寸未设置或无效时返回 null。
         /// screen 模式下：返回 clamp01(screenX/ScreenW, screenY/ScreenH)，screenY=NaN 时 y 为 0.5。
         /// captureParam 模式下：帧坐标落在取景框内时按取景框归一化，否则返回 null，
         /// 不会被 clamp 贴到虚假坐标。
@@ -186,7 +186,7 @@ namespace KeyMouseMapper.Services
                 vpOffsetY = _vpOffsetY;
                 tabletW = _tabletW; tabletH = _tabletH;
             }
-            if (scrW <= 0 || scrH <= 0)
+            if (!sSet || scrW <= 0 || scrH <= 0)
             {
                 LogNorm(screenX, screenY, double.NaN, double.NaN, null, "screenMissing", "screen");
                 return null;

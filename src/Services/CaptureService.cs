@@ -341,15 +341,12 @@ namespace KeyMouseMapper.Services
             int fallbackHr = hr;
 
             // 退而求其次：遍历源滤镜的引脚，把输出引脚交给 IGraphBuilder::Render
-            IntPtr sourcePtr = IntPtr.Zero, enumPtr = IntPtr.Zero, fetchedPtr = IntPtr.Zero;
+            IntPtr fetchedPtr = IntPtr.Zero;
             try
             {
-                sourcePtr = Marshal.GetIUnknownForObject(source);
-                Guid iid = IidIEnumPins;
-                // If no pin enumerator can be obtained from the filter, the capture-category
-                // HRESULT is returned.
-                if (Marshal.QueryInterface(sourcePtr, in iid, out enumPtr) < 0 || enumPtr == IntPtr.Zero) return fallbackHr;
-                var enumerator = (IDsEnumPins)Marshal.GetObjectForIUnknown(enumPtr);
+                // The pin enumerator comes from IBaseFilter::EnumPins. If the filter gives none,
+                // the capture-category HRESULT is returned.
+                if (source.EnumPins(out IDsEnumPins enumerator) < 0 || enumerator == null) return fallbackHr;
                 try
                 {
                     fetchedPtr = Marshal.AllocHGlobal(IntPtr.Size);
@@ -386,8 +383,6 @@ namespace KeyMouseMapper.Services
             finally
             {
                 if (fetchedPtr != IntPtr.Zero) { try { Marshal.FreeHGlobal(fetchedPtr); } catch { } }
-                if (enumPtr != IntPtr.Zero) { try { Marshal.Release(enumPtr); } catch { } }
-                if (sourcePtr != IntPtr.Zero) { try { Marshal.Release(sourcePtr); } catch { } }
             }
             return fallbackHr;
         }
@@ -419,9 +414,11 @@ namespace KeyMouseMapper.Services
                                 try
                                 {
                                     var mt = Marshal.PtrToStructure<Ds.AMMediaType>(mtPtr);
-                                    // The format block must be at least as long as a
-                                    // VideoInfoHeader before it is read as one.
-                                    if (mt.pbFormat != IntPtr.Zero && mt.cbFormat >= Marshal.SizeOf<Ds.VideoInfoHeader>())
+                                    // The format block must be a VideoInfoHeader (not, say, a
+                                    // VideoInfoHeader2, whose bitmap header sits further on) and at
+                                    // least as long as one before it is read as one; otherwise the
+                                    // IBasicVideo fallback below reads the size.
+                                    if (mt.formattype == FormatVideoInfo && mt.pbFormat != IntPtr.Zero && mt.cbFormat >= Marshal.SizeOf<Ds.VideoInfoHeader>())
                                     {
                                         var vih = Marshal.PtrToStructure<Ds.VideoInfoHeader>(mt.pbFormat);
                                         // biHeight is negative for top-down frames, so sizes are
@@ -462,7 +459,7 @@ namespace KeyMouseMapper.Services
         private static readonly Guid IidIUnknown = new Guid("00000000-0000-0000-C000-000000000046");
         private static readonly Guid IidIPropertyBag = new Guid("55272A00-42CB-11CE-8135-00AA004BB851");
         private static readonly Guid IidIAMSStreamConfig = new Guid("C6E13340-30AC-11D0-A18C-00A0C9118956");
-        private static readonly Guid IidIEnumPins = new Guid("56A86892-0AD4-11CE-B03A-0020AF0BA770");
+        private static readonly Guid FormatVideoInfo = new Guid("05589F80-C356-11CE-BF01-00AA0055595A");
 
         /// <summary>创建进程内 COM 组件并返回其 RCW；失败返回 null。</summary>
         private static object ComCreate(Guid clsid, Guid iid)

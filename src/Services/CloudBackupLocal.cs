@@ -62,7 +62,7 @@ internal static class CloudBackupLocal
         try
         {
             text = s.ToJson();
-            if (string.IsNullOrEmpty(text) || text.Length > CloudBackupCodec.MaxPlainBytes)
+            if (string.IsNullOrEmpty(text) || Encoding.UTF8.GetByteCount(text) > CloudBackupCodec.MaxPlainBytes)
             {
                 err = text is null ? "方案序列化失败" : "方案明文超过 2MB 上限";
                 return false;
@@ -112,7 +112,7 @@ internal static class CloudBackupLocal
             // scheme the caller names.
             json = JsonSerializer.Serialize(
                 new MacroBackupDto { Scheme = s.Name, Name = m.Name, Macro = m }, JsonOpts);
-            if (json.Length > CloudBackupCodec.MaxPlainBytes) { err = "宏明文超过 2MB 上限"; return false; }
+            if (Encoding.UTF8.GetByteCount(json) > CloudBackupCodec.MaxPlainBytes) { err = "宏明文超过 2MB 上限"; return false; }
         }
         catch (Exception ex) { err = "宏序列化失败：" + ex.Message; return false; }
 

@@ -128,8 +128,9 @@ namespace KeyMouseMapper.Services
                 candidates.Add(Path.Combine(AppBaseDir, "wm_selftest.exe"));
                 DirectoryInfo? d = new DirectoryInfo(AppBaseDir);
                 // up = 0..3 covers build\ under the program directory, its parent, grandparent and
-                // great-grandparent. The loop stops early at the drive root.
-                for (int up = 0; up < 4 && d != null; d = d.Parent, up++)
+                // great-grandparent. The loop stops before the drive root, where any user can
+                // create a build folder.
+                for (int up = 0; up < 4 && d?.Parent != null; d = d.Parent, up++)
                     candidates.Add(Path.Combine(d.FullName, "build", "wm_selftest.exe"));
             }
             catch { }
@@ -768,16 +769,17 @@ namespace KeyMouseMapper.Services
             long totalBytes = 0;
 
             // logs 走按时间窗口切片的收集（最近 10 分钟 + 文件清单 + 预算 + 崩溃转储上限）；
-            // AppData 按单文件上限整份打包，license.dat 排除。
+            // AppData 按单文件上限整份打包，license.dat 与已收过的 logs 子目录排除。
             count += AddLogsDirectory(zip, LogsDir, skipped, ref totalBytes);
             count += AddDirectory(zip, AppDataDir, "appdata", skipped, ref totalBytes,
                 exclude: relPath =>
-                 Path.GetFileName(relPath).Equals("license.dat", StringComparison.OrdinalIgnoreCase));
+                 Path.GetFileName(relPath).Equals("license.dat", StringComparison.OrdinalIgnoreCase) ||
+                 relPath.StartsWith("logs" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
             return count;
         }
 
-        /// <summary>收集 logs 目录，记下本次的日志打包报告，并把说明并入跳过项。返回打包的文本日志数。</summary>
+        /// <summary>收集 logs 目录，记下本次的日志打包报告，并把说明并入跳过项。返回打包的文本日志与崩溃转储数。</summary>
         private static int AddLogsDirectory(ZipArchive zip, string dir, List<string> skipped, ref long totalBytes)
         {
             DiagLogPackReport report = CollectLogs(zip, dir, DateTime.Now, DiagRecentWindow, SoftCapBytes, MaxTextLogBytes, ref totalBytes);
@@ -786,7 +788,7 @@ namespace KeyMouseMapper.Services
             _lastLogReport = report;
             // Every log note, including clip notes, also ends up in the skipped list.
             foreach (string note in report.Notes) skipped.Add(note);
-            return report.Packed.Count;
+            return report.Packed.Count + report.DumpsPacked;
         }
 
         /// <summary>
@@ -917,6 +919,7 @@ namespace KeyMouseMapper.Services
                 else
                     testesSkipped.Add(fp.Name);
             }
+            report.DumpsPacked = testesAdded;
             // This summary note is added only when more dumps exist than the cap. It lists at most
             // 5 names.
             if (selfTests.Count > MaxCrashDumps)
@@ -924,7 +927,7 @@ namespace KeyMouseMapper.Services
                 int kept = Math.Min(testesSkipped.Count, 5);
                 string names = string.Join("、", testesSkipped.GetRange(0, kept));
                 if (testesSkipped.Count > 5) names += " 等";
-                report.Notes.Add($"已跳过 {selfTests.Count - MaxCrashDumps} 个较旧的崩溃转储" +
+                report.Notes.Add($"已跳过 {testesSkipped.Count} 个崩溃转储" +
                                  $"（仅保留最近 {MaxCrashDumps} 个）：{names}");
             }
 
@@ -1321,7 +1324,7 @@ namespace KeyMouseMapper.Services
                     string rel = Path.GetRelativePath(dir, f);
                     if (exclude != null && exclude(rel))
                     {
-                        skipped.Add($"{zipRoot}\\{rel}：按策略排除（敏感文件），只记录元信息");
+                        skipped.Add($"{zipRoot}\\{rel}：按策略排除（敏感文件或已另行收集的日志），只记录元信息");
                         continue;
                     }
                     try
@@ -1407,7 +1410,7 @@ namespace KeyMouseMapper.Services
                 CreateNoWindow = true,
             };
 
-            var proc = new Process { StartInfo = psi };
+            using var proc = new Process { StartInfo = psi };
             var sw = Stopwatch.StartNew();
             string outText = "";
             string errText = "";
@@ -1611,6 +1614,8 @@ namespace KeyMouseMapper.Services
             /// Uncompressed bytes of text logs only.
             /// </summary>
             public long PackedBytes;
+            /// <summary>Crash dumps packed whole beside the text logs.</summary>
+            public int DumpsPacked;
             public DateTime WindowStart = DateTime.MinValue;
             public DateTime WindowEnd = DateTime.MinValue;
             public readonly List<DiagPackedLog> Packed = new List<DiagPackedLog>();

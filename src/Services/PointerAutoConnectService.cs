@@ -85,8 +85,9 @@ public static class PointerAutoConnectService
                 return;
             }
 
-            // Only one connect worker at a time. FinishAttempt clears this flag on every exit
-            // path. Without that, no later session could connect.
+            // Only one connect worker per generation. A stop clears this flag, since it cancels
+            // the worker, and FinishAttempt clears it for a worker of the current generation.
+            // Without that, no later session could connect.
             _connectInFlight = true;
             gen = _gen;
             Interlocked.Increment(ref ConnectAttemptsForTest);
@@ -127,6 +128,7 @@ public static class PointerAutoConnectService
             // Cancels any queued or running connect worker. The manual-stop flag is reset so the
             // next session can start automatically again.
             _gen++;
+            _connectInFlight = false;
             _manualStoppedThisSession = false;
             _sessionActive = false;
         }
@@ -147,6 +149,7 @@ public static class PointerAutoConnectService
         lock (_sync)
         {
             _gen++;
+            _connectInFlight = false;
             // Outside a session a manual stop only cancels workers. The flag is set only while a
             // session is active and is cleared when mapping stops.
             if (_sessionActive)
@@ -245,7 +248,8 @@ public static class PointerAutoConnectService
     {
         lock (_sync)
         {
-            _connectInFlight = false;
+            // A cancelled worker finishing late leaves the flag to the worker of the new session.
+            if (gen == _gen) _connectInFlight = false;
         }
 
         try

@@ -130,9 +130,9 @@ namespace KeyMouseMapper.Services
             try
             {
                 using var http = MakeClient();
-                // GetStringAsync throws HttpRequestException on any non-success status.
-                // Server-side errors here therefore come from Friendly, not ServerMsg.
-                var body = await http.GetStringAsync($"{baseUrl}{ObfStr.Api(14)}/{id}");
+                using var resp = await http.GetAsync($"{baseUrl}{ObfStr.Api(14)}/{id}");
+                var body = await resp.Content.ReadAsStringAsync();
+                if (!resp.IsSuccessStatusCode) return (null, ServerMsg(body, "", resp.StatusCode));
                 using var doc = JsonDocument.Parse(body);
                 // The scheme must sit under a "scheme" property. A bare scheme object at the root
                 // is rejected.
@@ -173,10 +173,9 @@ namespace KeyMouseMapper.Services
                 if (!string.IsNullOrEmpty(token)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using var resp = await http.SendAsync(req);
                 var body = await resp.Content.ReadAsStringAsync();
-                // The body is parsed whatever the status. A non-JSON error page throws
-                // JsonException into the catch below, and a literal null body yields an empty
-                // result. Ok always follows the HTTP status, never the body.
-                var r = JsonSerializer.Deserialize<CloudResult>(body, JsonOpts) ?? new CloudResult();
+                // The body is parsed whatever the status. A non-JSON or empty body yields an
+                // empty result. Ok always follows the HTTP status, never the body.
+                var r = ParseResult(body);
                 if (!resp.IsSuccessStatusCode) { r.Ok = false; r.Error = ServerMsg(body, r.Error, resp.StatusCode); }
                 else r.Ok = true;
                 return r;
@@ -241,12 +240,18 @@ namespace KeyMouseMapper.Services
         private static async Task<CloudResult> DecodeResult(HttpResponseMessage resp)
         {
             var body = await resp.Content.ReadAsStringAsync();
-            // Same rule as uploads: Ok comes only from the HTTP status. A non-JSON body throws
-            // here and is caught by the calling method.
-            var p = JsonSerializer.Deserialize<CloudResult>(body, JsonOpts) ?? new CloudResult();
+            // Same rule as uploads: Ok comes only from the HTTP status, and a non-JSON or empty
+            // body yields an empty result.
+            var p = ParseResult(body);
             p.Ok = resp.IsSuccessStatusCode;
             if (!p.Ok) p.Error = ServerMsg(body, p.Error, resp.StatusCode);
             return p;
+        }
+
+        private static CloudResult ParseResult(string body)
+        {
+            try { return JsonSerializer.Deserialize<CloudResult>(body, JsonOpts) ?? new CloudResult(); }
+            catch (JsonException) { return new CloudResult(); }
         }
 
         /// <summary>读出后端 {"msg":"..."} 的文案，读不到才退回 code / fallback / HTTP 状态。</summary>

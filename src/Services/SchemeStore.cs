@@ -102,11 +102,8 @@ public static class SchemeStore
             }
             catch (IOException)
             {
-                // Replace 在非 NTFS/共享锁下可能失败：先删后移
-                if (File.Exists(path)) File.Delete(path);
-                // In this fallback the old file is deleted before the move, so a failure between
-                // the two steps leaves no file at this path.
-                File.Move(tmp, path);
+                // Replace 在非 NTFS/共享锁下可能失败：覆盖式移动；移动失败时原文件不动
+                File.Move(tmp, path, overwrite: true);
             }
             EngineService.UiEvent("DynSave OK 方案=" + scheme.Name + " 字节=" + new FileInfo(path).Length + " 备份=" + (bakUsed ?? "(首存)")
                 + " 耗时=" + swDyn.ElapsedMilliseconds + "ms " + scheme.DynStateDigest() + DynKeysDigest(scheme));

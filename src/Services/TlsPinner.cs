@@ -39,11 +39,11 @@ public static class TlsPinner
             }
             string got = SpkiPin(cert2);
             if (MatchesAnyPin(got)) return true;
-            // leaf 不匹配时遍历链上证书（钉扎可能在中间证书上）：有一个匹配就算通过；否则 LogMismatch 失败。
-            if (chain != null)
+            // leaf 不匹配时遍历链上证书（钉扎可能在中间证书上）：链本身校验通过且有一个匹配才算通过；否则 LogMismatch 失败。
+            if (chain != null && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) == 0)
             {
-                // Any single chain element that matches is enough. This lets a pin on an
-                // intermediate or root certificate accept leaves signed under it.
+                // Any single chain element that matches is enough, but only on a chain that built
+                // without errors, so the leaf is really signed under the pinned intermediate or root.
                 for (int i = 0; i < chain.ChainElements.Count; i++)
                 {
                     var ce = chain.ChainElements[i];

@@ -28,6 +28,7 @@ public class DiagnosticsTests
         Assert.Contains("刚刚发生的一行", ui);
         Assert.DoesNotContain("很久以前的一行", ui);
         Assert.DoesNotContain(zip.Entries, e => e.Name == "license.dat");
+        Assert.DoesNotContain(zip.Entries, e => e.FullName.StartsWith("appdata/logs/"));
     }
 
     private static string Read(ZipArchive zip, string name)

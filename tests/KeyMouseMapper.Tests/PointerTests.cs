@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using KeyMouseMapper.Services;
 using Xunit;
@@ -122,5 +123,34 @@ public sealed class PointerTests : IDisposable
         PointerAutoConnectService.OnMappingStopped("test");
         Assert.False(PointerAutoConnectService.IsSenderRunning);
         Assert.Equal("BYE", ReceiveUntil(t => t == "BYE"));
+    }
+
+    [Fact]
+    public void AutoConnect_QuickRestartWhileTheOldConnectIsPendingStillConnects()
+    {
+        PointerTargetStore.Save(new PointerTargetStore.Target { Host = "127.0.0.1", Port = PhonePort, RateHz = 100 });
+        // Holding the service's lock keeps the first connect worker from finishing before the restart.
+        var sync = typeof(PointerAutoConnectService).GetField("_sync", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        lock (sync)
+        {
+            PointerAutoConnectService.OnMappingStarted("test");
+            PointerAutoConnectService.OnMappingStopped("test");
+            PointerAutoConnectService.OnMappingStarted("test");
+        }
+        try
+        {
+            for (int i = 0; i < 300 && !PointerAutoConnectService.IsSenderRunning; i++) Thread.Sleep(10);
+            Assert.True(PointerAutoConnectService.IsSenderRunning);
+        }
+        finally { PointerAutoConnectService.OnMappingStopped("test"); }
+    }
+
+    [Fact]
+    public void Bridge_MapsNothingUntilTheScreenSizeIsSet()
+    {
+        Assert.Null(CaptureFitBridge.MapScreenToTablet(100, 100));
+        Assert.Null(CaptureFitBridge.MapScreenXY(100, 100));
+        CaptureFitBridge.SetScreenRect(1000, 500, "test");
+        Assert.Equal((0.1, 0.2), CaptureFitBridge.MapScreenToTablet(100, 100));
     }
 }
