@@ -99,6 +99,7 @@ namespace KeyMouseMapper
             Interval = TimeSpan.FromMilliseconds(250)
         };
         private readonly System.Windows.Threading.DispatcherTimer _accountWatch = new();
+        private static System.Threading.Timer? _exitFallback;
 
         private void OnSourceInitialized(object? sender, EventArgs e)
         {
@@ -109,7 +110,8 @@ namespace KeyMouseMapper
         private void OnWindowClosed(object? sender, EventArgs e)
         {
             // 退出兜底：2 秒后强制结束进程，防止退出流程被卡住
-            try { _ = new System.Threading.Timer(_ => { try { Environment.Exit(0); } catch { } }, null, 2000, System.Threading.Timeout.Infinite); } catch { }
+            // Kept in a static field: an unreferenced timer can be collected before it fires.
+            try { _exitFallback = new System.Threading.Timer(_ => { try { Environment.Exit(0); } catch { } }, null, 2000, System.Threading.Timeout.Infinite); } catch { }
             // Unsubscribing from the singleton stops it from reaching this closed window.
             try { EngineService.Instance.SessionViolation -= OnSessionViolation; } catch { }
             try { _accountWatch.Stop(); } catch { }

@@ -95,7 +95,7 @@ public partial class TitleBar : UserControl
     {
         // Checked here because both the double-click path and the button route through this
         // method.
-        if (_win is null || _win.ResizeMode == ResizeMode.NoResize) return;
+        if (_win is null || _win.ResizeMode == ResizeMode.NoResize || _win.ResizeMode == ResizeMode.CanMinimize) return;
         _win.WindowState = _win.WindowState == WindowState.Maximized
             ? WindowState.Normal
             : WindowState.Maximized;

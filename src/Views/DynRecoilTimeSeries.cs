@@ -134,7 +134,7 @@ public class DynRecoilTimeSeries : FrameworkElement
         double anchor = Vx(ActualWidth / 2);
         // Horizontal scale is kept within 0.001–50 px per ms.
         _k = Math.Max(0.001, Math.Min(_k * factor, 50.0));
-        _t0 = anchor - ActualWidth / 2 / _k;
+        _t0 = anchor - (ActualWidth / 2 - PadLeft) / _k;
         InvalidateVisual();
         ViewChanged?.Invoke();
     }
@@ -153,7 +153,7 @@ public class DynRecoilTimeSeries : FrameworkElement
         {
             double tAnchor = Vx(p.X);
             _k = Math.Max(0.001, Math.Min(_k * factor, 50.0));
-            _t0 = tAnchor - p.X / _k;
+            _t0 = tAnchor - (p.X - PadLeft) / _k;
         }
         InvalidateVisual();
         ViewChanged?.Invoke();
@@ -197,8 +197,8 @@ public class DynRecoilTimeSeries : FrameworkElement
         DrawCurve(dc, ptsX, XBrush);
         DrawCurve(dc, ptsY, YBrush);
 
-        // 选中标记
-        if (_sel >= 0 && _sel < _series.Count)
+        // 选中标记（空发没有数据可标）
+        if (_sel >= 0 && _sel < _series.Count && _series[_sel] != null)
         {
             double tms = (_sel + 1) * IntervalMs;
             double px = Tx(tms);
@@ -444,6 +444,13 @@ public class DynRecoilTimeSeries : FrameworkElement
             ReleaseMouseCapture();
             e.Handled = true;
         }
+    }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        // A capture lost mid-drag (window switch) brings no button-up, so the drag ends here.
+        _panning = false;
     }
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)

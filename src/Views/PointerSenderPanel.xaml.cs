@@ -37,6 +37,8 @@ namespace KeyMouseMapper.Views
             // Loaded can fire again while a sender is still attached. Returning here avoids
             // subscribing OnSent and OnError a second time.
             if (_sender != null) return;
+            // Loaded again after an unload: the next unload must detach again.
+            _disposed = false;
 
             var saved = PointerSettings.Load();
             TxtTargetIp.Text = saved.Host;

@@ -818,7 +818,8 @@ public partial class PositionPickerWindow : Window
                 kids.Add(ghost);
             }
 
-        if (_marks is { Count: > 0 })
+        // In macro mode the marks are live dots on PadMark (MacroRedrawMarks), not static rings.
+        if (!_macroMode && _marks is { Count: > 0 })
         {
             var markBrush = new SolidColorBrush(Color.FromArgb(0xEB, 0x27, 0xB3, 0x6B));
             markBrush.Freeze();

@@ -109,6 +109,8 @@ public partial class SchemeMarketView : UserControl
         {
             _current = null;
             TxtSummary.Text = $"{name}（读取失败）";
+            TxtShareCode.Text = "";
+            TxtCodeLen.Text = "分享码长度：—";
             SetStatus($"读取方案「{name}」失败：文件可能已损坏或被删除。");
             return;
         }
@@ -212,7 +214,12 @@ public partial class SchemeMarketView : UserControl
             }
             SchemeStore.Delete(old);
         }
-        catch (Exception ex) { SetStatus("重命名失败：" + ex.Message); return; }
+        catch (Exception ex)
+        {
+            if (!SchemeStore.Exists(newName)) _current.Name = old;
+            SetStatus("重命名失败：" + ex.Message);
+            return;
+        }
 
         MappingView.Instance?.FollowRename(old, newName);
         RefreshList();
@@ -575,7 +582,7 @@ public partial class SchemeMarketView : UserControl
         if (!ApplyScheme(m!))
         {
             SetStatus($"已下载「{m!.Name}」到方案库（{m.Components.Count} 个组件），但尚未应用到引擎 —— " +
-                      "详见上一条提示。");
+                      TxtStatus?.Text);
             return;
         }
         SetStatus($"已下载并应用云端方案「{m!.Name}」（{m.Components.Count} 个组件）。");

@@ -306,12 +306,12 @@ namespace KeyMouseMapper.Views
             TxtTarget.Text      = s.TargetLabel;
 
             bool done = TutorialProgress.IsCompleted(s.Id);
-            s.IsDone    = done;
             TxtStatus.Text      = done ? "已完成" : "未完成";
             StatusPill.Background = (Brush)FindResource(done ? "BrushPrimaryDim" : "BrushInputBg");
             TxtStatus.Foreground  = (Brush)FindResource(done ? "BrushOkInk"      : "BrushTextSub");
 
-            foreach (var x in _steps) x.IsCurrent = ReferenceEquals(x, s);
+            // Every step's done mark is re-read, so loaded or reset progress shows on the whole list.
+            foreach (var x in _steps) { x.IsCurrent = ReferenceEquals(x, s); x.IsDone = TutorialProgress.IsCompleted(x.Id); }
 
             // The bar shows the stored completed count, which can differ from the current step's
             // position.
@@ -434,8 +434,9 @@ namespace KeyMouseMapper.Views
 
         void BtnNext_Click(object sender, RoutedEventArgs e)
         {
-            // AdvanceGuide does nothing while the guide is not active, so this button only moves
-            // on during a guide.
+            // Without a guide the button only browses, like BtnPrev; during a guide it checks and
+            // marks the step.
+            if (!_guideActive) { if (_current < _steps.Count - 1) { _current++; Refresh(); } return; }
             AdvanceGuide();
         }
 
