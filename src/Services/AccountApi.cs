@@ -275,6 +275,8 @@ public static class AccountApi
             {
                 // 调用方未传入到期时间(sessionExp<0)时,保留既有的过期时间,不写 0。
                 var (_, _, existing) = LoadToken();
+                // A failed read of the old file only loses its expiry; it is not this save's error.
+                LastPersistenceError = null;
                 if (existing > 0L) obj["session_exp"] = existing.ToString();
             }
             var json = JsonSerializer.Serialize(obj);

@@ -77,7 +77,8 @@ public static class TlsPinner
             {
                 if (string.Equals(got, p, StringComparison.Ordinal)) return true;
             }
-            if (chain != null)
+            // As above, a chain element counts only on a chain that built without errors.
+            if (chain != null && Array.TrueForAll(chain.ChainStatus, s => s.Status == X509ChainStatusFlags.NoError))
             {
                 for (int i = 0; i < chain.ChainElements.Count; i++)
                 {

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using KeyMouseMapper.Services;
 using Xunit;
 
@@ -100,5 +102,32 @@ public class AccountTests
         Assert.False(backup.Ok);
         Assert.Equal(0, backup.StatusCode);
         Assert.StartsWith("云端备份请求失败", backup.Error);
+    }
+
+    [Fact]
+    public void PinnedIssuer_CountsOnlyOnAChainThatBuilds()
+    {
+        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var caReq = new CertificateRequest("CN=Pinned CA", caKey, HashAlgorithmName.SHA256);
+        caReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var ca = caReq.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        string[] pins = { TlsPinner.SpkiPin(ca) };
+
+        bool Accepted(ECDsa signer)
+        {
+            using var leafKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            using var leaf = new CertificateRequest("CN=leaf", leafKey, HashAlgorithmName.SHA256)
+                .Create(ca.SubjectName, X509SignatureGenerator.CreateForECDsa(signer), DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(10), new byte[] { 1, 2, 3 });
+            using var chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+            chain.ChainPolicy.CustomTrustStore.Add(ca);
+            chain.Build(leaf);
+            return TlsPinner.ValidateWithPins(leaf, chain, pins);
+        }
+
+        Assert.True(Accepted(caKey));
+        using var impostorKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.False(Accepted(impostorKey));
     }
 }
