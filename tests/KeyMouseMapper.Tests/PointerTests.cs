@@ -90,9 +90,10 @@ public sealed class PointerTests : IDisposable
             Assert.Equal(90, s.PhoneRefreshHz);
 
             Thread.Sleep(200);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             long before = s.SentCount;
             Thread.Sleep(1000);
-            long perSecond = s.SentCount - before;
+            double perSecond = (s.SentCount - before) / clock.Elapsed.TotalSeconds;
             Assert.InRange(perSecond, 60, 105);
         }
         finally { s.Stop(); }
