@@ -146,12 +146,15 @@ public static class NativeEngineLoader
             return false;
         }
 
+        string? temp = null;
         try
         {
-            var temp = EngineBlob.WriteTempDll(plain);
+            temp = EngineBlob.WriteTempDll(plain);
             if (!NativeLibrary.TryLoad(temp, out handle))
             {
                 BlobFailed = true;
+                // The plain image is not left on disk when it does not load.
+                EngineBlob.TryDeleteLoaded(temp);
                 return false;
             }
 
@@ -166,6 +169,7 @@ public static class NativeEngineLoader
         catch
         {
             BlobFailed = true;
+            if (temp != null) EngineBlob.TryDeleteLoaded(temp);
             return false;
         }
     }
